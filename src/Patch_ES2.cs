@@ -2,6 +2,7 @@ using HarmonyLib;
 using System;
 using System.Reflection;
 using UnityEngine;
+using BackpackMod;
 
 [HarmonyPatch]
 public static class Patch_ES2_Save

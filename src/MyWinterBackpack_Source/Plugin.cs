@@ -84,7 +84,7 @@ namespace BackpackMod
         {
             try
             {
-                if (_harmony != null) _harmony.UnpatchSelf();
+                if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
             }
             catch (Exception ex)
             {
