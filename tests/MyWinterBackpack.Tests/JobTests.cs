@@ -170,27 +170,28 @@ public class JobTests : IDisposable
         Transform camera = Camera.main.transform;
         PickUp("beer case(itemx)");
         PickUp("sausages(item1)");
+        _host.Run("scroll -1");
         _host.Run("key F");
 
-        Assert.True(beer.activeSelf);
-        Assert.Null(beer.transform.parent);
-        Assert.Equal("beer case(itemx)", beer.name);
-        Assert.True(Near(camera.position + camera.forward * 1f, beer.transform.position));
-        Rigidbody body = beer.GetComponent<Rigidbody>();
+        Assert.True(sausages.activeSelf);
+        Assert.Null(sausages.transform.parent);
+        Assert.Equal("sausages(item1)", sausages.name);
+        Assert.True(Near(camera.position + camera.forward * 1f, sausages.transform.position));
+        Rigidbody body = sausages.GetComponent<Rigidbody>();
         Assert.False(body.isKinematic);
         Assert.True(body.detectCollisions);
         Assert.True(Near(camera.forward * 3f, body.velocity));
-        Assert.Equal(new[] { "sausages(item1)" }, RowNames().Select(t => t.text));
+        Assert.Equal(new[] { "beer case(itemx)" }, RowNames().Select(t => t.text));
 
-        PickUp("beer case(itemx)");
+        PickUp("sausages(item1)");
         _host.Run("key Tab");
         _host.Run("key F");
-        Assert.True(beer.activeSelf);
-        Assert.False(sausages.activeSelf);
+        Assert.True(sausages.activeSelf);
+        Assert.False(beer.activeSelf);
 
         _host.Run("key Tab");
         _host.Run("key F6");
-        Assert.True(sausages.activeSelf);
+        Assert.True(beer.activeSelf);
         Assert.Null(GameObject.Find("Backpack_Panel"));
     }
 
