@@ -258,6 +258,7 @@ public class MainMenuHandler
         sl.handleRect = hRt;
         sl.minValue = min;
         sl.maxValue = max;
+        sl.wholeNumbers = !label.Contains("Dist");
         sl.value = value;
         sl.direction = Slider.Direction.LeftToRight;
 

@@ -54,6 +54,7 @@ namespace UnityEngine.UI
         public RectTransform fillRect, handleRect;
         public float minValue, maxValue = 1f;
         public Direction direction;
+        public bool wholeNumbers;
         public UnityEvent<float> onValueChanged = new UnityEvent<float>();
 
         public float value
@@ -62,6 +63,7 @@ namespace UnityEngine.UI
             set
             {
                 float clamped = Math.Min(Math.Max(value, minValue), maxValue);
+                if (wholeNumbers) clamped = (float)Math.Round(clamped);
                 if (clamped == _value) return;
                 _value = clamped;
                 onValueChanged.Invoke(clamped);

@@ -104,7 +104,7 @@ public class JobTests : IDisposable
         Start(DefaultCfg);
         _host.Run("mouse down ButtonBackpack");
 
-        _host.Run("slide 5 Slider_Max Items:");
+        _host.Run("slide 4.6 Slider_Max Items:");
         _host.Run("slide 4.5 Slider_Pickup Dist:");
         Assert.Equal("Max Items: 5", GameObject.Find("Lbl_Max Items:").GetComponent<Text>().text);
         Assert.Equal("Pickup Dist: 4.5", GameObject.Find("Lbl_Pickup Dist:").GetComponent<Text>().text);
