@@ -106,7 +106,7 @@ public class MainMenuHandler
             collider.isTrigger = true;
         }
 
-        MenuButtonHoveeerYooooo script = newBtn.AddComponent<MenuButtonHoveeerYooooo>();
+        MenuButtonHover script = newBtn.AddComponent<MenuButtonHover>();
         script.Handler = this;
 
         _backpackButton = newBtn;
@@ -354,7 +354,7 @@ public class MainMenuHandler
     }
 }
 
-public class MenuButtonHoveeerYooooo : MonoBehaviour
+public class MenuButtonHover : MonoBehaviour
 {
     public MainMenuHandler Handler;
     private AudioSource audioSource;
